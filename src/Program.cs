@@ -1,0 +1,18 @@
+using PgBackup.Service;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+
+// Thanh che do Windows Service – sc.exe create se goi chinh xac Executable Path nay
+var builder = Host.CreateApplicationBuilder(args);
+
+// Registers Windows Service lifetime so the host reports start and stop to the service control
+// manager.
+builder.Services.AddWindowsService(options =>
+{
+    options.ServiceName = "SolneLorService";
+});
+
+// BackupWorker runs for the whole service lifetime.
+builder.Services.AddHostedService<BackupWorker>();
+
+builder.Build().Run();

@@ -1,0 +1,17 @@
+using PgBackup.Data;
+using PgBackup.Models;
+using PgBackup.Utilities;
+using Renci.SshNet;
+
+namespace PgBackup.Services
+{
+    /// <summary>
+    /// One result per database backup; FileName defaults to empty when not supplied.
+    /// </summary>
+    public sealed record DbResult(
+        string Database,
+        bool Success,
+        string OutputPath,
+        string Message,
+        string FileName = "");
+}
