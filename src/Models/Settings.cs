@@ -107,7 +107,7 @@ public sealed class DbConnection
     public string SshKeyFile { get; set; } = "";
     [JsonConverter(typeof(Services.ProtectedStringConverter))]
     public string SshKeyPassphrase { get; set; } = "";
-    public VacuumMode Vacuum { get; set; } = VacuumMode.Off;
+    public VacuumMode Vacuum { get; set; } = VacuumMode.None;
 
     public DbConnection Clone() => (DbConnection)MemberwiseClone();
     public DbConnection WithEndpoint(string host, int port)

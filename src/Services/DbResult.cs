@@ -1,6 +1,4 @@
-using PgBackup.Data;
 using PgBackup.Models;
-using PgBackup.Utilities;
 using Renci.SshNet;
 
 namespace PgBackup.Services

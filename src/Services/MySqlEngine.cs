@@ -46,8 +46,8 @@ public static class MySqlEngine
     /// Runs a tool and captures stdout + stderr. Optionally feeds an SQL file to stdin
     /// (used by mysql restore, where stdin is redirected from the file).
     /// </summary>
-    private static async Task<(int code, string stdout, string stderr)> RunAsync(
-        ProcessStartInfo psi, CancellationToken ct, string? stdinFile = null)
+    internal static async Task<(int code, string stdout, string stderr)> RunAsync(
+        ProcessStartInfo psi, CancellationToken ct, string? stdinFile = null, ProcessPriorityClass? priority = null)
     {
         using var p = new Process { StartInfo = psi };
         var so = new StringBuilder();
@@ -55,6 +55,7 @@ public static class MySqlEngine
         p.OutputDataReceived += (_, e) => { if (e.Data != null) so.AppendLine(e.Data); };
         p.ErrorDataReceived += (_, e) => { if (e.Data != null) se.AppendLine(e.Data); };
         p.Start();
+        if (priority is { } pr) try { p.PriorityClass = pr; } catch { }
         p.BeginOutputReadLine();
         p.BeginErrorReadLine();
         try

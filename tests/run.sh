@@ -1,0 +1,6 @@
+#!/usr/bin/env bash
+# Builds and runs every test: starts the local servers first (tests/servers.sh).
+set -euo pipefail
+cd "$(dirname "$0")/.."
+bash tests/servers.sh
+dotnet test tests/PgBackupService.Tests "$@"
