@@ -64,6 +64,13 @@ public static class H
         Psql(db, "CREATE TABLE t(v text);\n" + string.Concat(rows.Select(r => $"INSERT INTO t VALUES ('{r}');\n")));
     }
 
+    /// <summary>A database of about 3.3 MB of hex text, for split archives and upload sessions.</summary>
+    public static void PgBigDb(string db)
+    {
+        PgDb(db, "big");
+        Psql(db, "INSERT INTO t SELECT md5(g::text) FROM generate_series(1, 100000) g;");
+    }
+
     public static void MyDb(string db, params string[] rows) =>
         Mysql($"DROP DATABASE IF EXISTS {db}; CREATE DATABASE {db}; USE {db}; CREATE TABLE t(v varchar(50));" +
               string.Concat(rows.Select(r => $"INSERT INTO t VALUES ('{r}');")));
@@ -77,12 +84,12 @@ public static class H
     };
 
     /// <summary>Runs a job through BackupService inside the trial, collecting its log.</summary>
-    public static (HistoryEntry h, List<string> log) RunJob(Job job, bool trial = true)
+    public static (HistoryEntry h, List<string> log) RunJob(Job job, bool trial = true, AppState? state = null)
     {
         License.Init("", trial ? DateTime.Today : DateTime.Today.AddDays(-30));
         Lang.Init("en");
         var log = new List<string>();
-        var h = new BackupService(new AppState(), log.Add).RunJobAsync(job, CancellationToken.None).GetAwaiter().GetResult();
+        var h = new BackupService(state ?? new AppState(), log.Add).RunJobAsync(job, CancellationToken.None).GetAwaiter().GetResult();
         return (h, log);
     }
 }
