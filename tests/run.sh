@@ -3,4 +3,5 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 bash tests/servers.sh
+export SSL_CERT_FILE=/tmp/pgbt/ca-bundle.pem
 dotnet test tests/PgBackupService.Tests "$@"

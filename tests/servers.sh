@@ -85,3 +85,19 @@ AWS_ACCESS_KEY_ID=test AWS_SECRET_ACCESS_KEY=test aws --endpoint-url http://127.
 # SMTP server that prints each mail it receives
 up 2525 || (nohup /usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:2525 >"$LAB/smtp.log" 2>&1 &)
 wait_port 2525
+
+# stubs/CloudStub on 127.0.0.1:443 under the cloud services' host names, trusted through a bundle
+# of the system CAs plus its certificate (SSL_CERT_FILE, exported by tests/run.sh)
+HOSTS="api.dropboxapi.com content.dropboxapi.com www.googleapis.com oauth2.googleapis.com graph.microsoft.com login.microsoftonline.com api.solnelor.example"
+grep -q "api.solnelor.example" /etc/hosts || echo "127.0.0.1 $HOSTS" >> /etc/hosts
+if [ ! -f "$LAB/stub.pem" ]; then
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=cloudstub -keyout "$LAB/stub.key" -out "$LAB/stub.pem" \
+    -addext "subjectAltName=$(echo $HOSTS | sed 's/\([^ ]*\)/DNS:\1/g; s/ /,/g')" -addext basicConstraints=critical,CA:TRUE 2>/dev/null
+fi
+cat /etc/ssl/certs/ca-certificates.crt "$LAB/stub.pem" > "$LAB/ca-bundle.pem"
+if ! up 443; then
+  dotnet build "$ROOT/stubs/CloudStub" -c Release -o "$LAB/cloudstub" >"$LAB/cloudstub-build.log"
+  (CLOUDSTUB_DATA="$LAB/cloud" CLOUDSTUB_CERT="$LAB/stub.pem" CLOUDSTUB_KEY="$LAB/stub.key" \
+    CLOUDSTUB_REFRESH_TOKENS=rt-dropbox,rt-google,rt-onedrive nohup dotnet "$LAB/cloudstub/CloudStub.dll" >"$LAB/cloudstub.log" 2>&1 &)
+fi
+wait_port 443

@@ -64,11 +64,11 @@ public static class H
         Psql(db, "CREATE TABLE t(v text);\n" + string.Concat(rows.Select(r => $"INSERT INTO t VALUES ('{r}');\n")));
     }
 
-    /// <summary>A database of about 3.3 MB of hex text, for split archives and upload sessions.</summary>
+    /// <summary>A database of about 5 MB of hex text, for split archives and upload sessions.</summary>
     public static void PgBigDb(string db)
     {
         PgDb(db, "big");
-        Psql(db, "INSERT INTO t SELECT md5(g::text) FROM generate_series(1, 100000) g;");
+        Psql(db, "INSERT INTO t SELECT md5(g::text) FROM generate_series(1, 150000) g;");
     }
 
     public static void MyDb(string db, params string[] rows) =>
