@@ -16,7 +16,8 @@ public static class CloudOAuth
 
     public static async Task<string> GetAccessTokenAsync(Destination d, CancellationToken ct)
     {
-        if (!string.IsNullOrEmpty(d.CloudAccessToken) && d.CloudTokenExpiry.ToUniversalTime() > DateTime.UtcNow.AddMinutes(1))
+        var expiry = d.CloudTokenExpiry.Kind == DateTimeKind.Local ? d.CloudTokenExpiry.ToUniversalTime() : d.CloudTokenExpiry;
+        if (!string.IsNullOrEmpty(d.CloudAccessToken) && expiry > DateTime.UtcNow.AddMinutes(1))
             return d.CloudAccessToken;
         if (string.IsNullOrWhiteSpace(d.CloudRefreshToken))
             throw new Exception(d.Display + ": not authorized (no refresh token).");

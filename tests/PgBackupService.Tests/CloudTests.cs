@@ -90,6 +90,21 @@ public class CloudTests
     }
 
     [Fact]
+    public void CloudOAuth_keeps_a_valid_token_and_refreshes_one_about_to_expire()
+    {
+        var d = new Destination { Type = DestinationType.GoogleDrive, CloudAccessToken = "kept", CloudTokenExpiry = DateTime.UtcNow.AddMinutes(5) };
+        Assert.Equal("kept", CloudOAuth.GetAccessTokenAsync(d, default).Result);
+
+        d.CloudTokenExpiry = DateTime.UtcNow.AddSeconds(30);
+        Assert.Throws<AggregateException>(() => CloudOAuth.GetAccessTokenAsync(d, default).Result);
+        d.CloudRefreshToken = "rt-google";
+        var fresh = CloudOAuth.GetAccessTokenAsync(d, default).Result;
+        Assert.StartsWith("at_", fresh);
+        Assert.Equal(fresh, d.CloudAccessToken);
+        Assert.InRange(d.CloudTokenExpiry, DateTime.UtcNow.AddMinutes(59), DateTime.UtcNow.AddMinutes(61));
+    }
+
+    [Fact]
     public void The_builtin_relay_puts_the_mail_into_the_outbox()
     {
         var subject = "relay " + Guid.NewGuid().ToString("N");

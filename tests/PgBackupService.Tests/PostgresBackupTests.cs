@@ -88,6 +88,19 @@ public class PostgresBackupTests
     }
 
     [Fact]
+    public void A_canceled_run_is_logged_and_noted_as_canceled()
+    {
+        Lang.Init("en");
+        var log = new List<string>();
+        var h = new BackupService(new AppState(), log.Add)
+            .RunJobAsync(H.PgJob(H.TempDir(), "postgres"), new CancellationToken(true)).Result;
+
+        Assert.False(h.Success);
+        Assert.Equal(Lang.NoteCanceled, h.Note);
+        Assert.Contains(Lang.LogCanceled, log);
+    }
+
+    [Fact]
     public void No_enabled_destination_stops_the_run()
     {
         var job = H.PgJob(H.TempDir(), "postgres");
