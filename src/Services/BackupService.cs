@@ -98,13 +98,11 @@ public sealed class BackupService
         catch (OperationCanceledException)
         {
             _log(Lang.LogCanceled);
-            h.Success = false;
             h.Note = Lang.NoteCanceled;
         }
         catch (Exception ex)
         {
             _log(ErrorText.Localize(ex.Message));
-            h.Success = false;
             h.Note = ErrorText.Localize(ex.Message);
         }
         finally
@@ -577,6 +575,11 @@ public sealed class BackupService
     private static List<SftpFileInfo> SftpList(Destination d)
     {
         using var c = SftpConnect(d);
+        return SftpList(c, d);
+    }
+
+    private static List<SftpFileInfo> SftpList(SftpClient c, Destination d)
+    {
         if (!c.Exists(SftpDir(d))) return new List<SftpFileInfo>();
         return c.ListDirectory(SftpDir(d))
             .Where(f => f.IsRegularFile && IsBackupFile(f.Name))
@@ -586,9 +589,8 @@ public sealed class BackupService
 
     private static int SftpCleanup(Destination d, DateTime cutoff)
     {
-        var old = SftpList(d).Where(f => f.Modified < cutoff).ToList();
-        if (old.Count == 0) return 0;
         using var c = SftpConnect(d);
+        var old = SftpList(c, d).Where(f => f.Modified < cutoff).ToList();
         foreach (var f in old) c.DeleteFile(f.FullName);
         return old.Count;
     }

@@ -8,6 +8,7 @@
 //   CLOUDSTUB_CERT, _KEY       PEM certificate and key for HTTPS
 //   CLOUDSTUB_REFRESH_TOKENS   comma-separated refresh tokens that the token endpoints accept
 // Access tokens are handed out only for those refresh tokens; any other bearer token gets 401.
+using System.Buffers.Text;
 using System.Collections.Concurrent;
 using System.Net;
 using System.Security.Cryptography.X509Certificates;
@@ -157,14 +158,10 @@ app.MapPost("/2/files/delete_v2", async (HttpContext ctx) =>
 }).RequireHost("api.dropboxapi.com");
 
 // ---------------- Google Drive: ids are the base64url of the path in the store, "root" the top ----------------
-string GId(string full) => Path.GetRelativePath(Store("gdrive"), full) is var rel && rel == "."
-    ? "root" : Convert.ToBase64String(Encoding.UTF8.GetBytes(rel)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-string GPath(string id)
-{
-    if (id == "root") return Store("gdrive");
-    var b = id.Replace('-', '+').Replace('_', '/');
-    return Path.Combine(Store("gdrive"), Encoding.UTF8.GetString(Convert.FromBase64String(b.PadRight(b.Length + (4 - b.Length % 4) % 4, '='))));
-}
+string IdOf(string rel) => Base64Url.EncodeToString(Encoding.UTF8.GetBytes(rel));
+string RelOf(string id) => Encoding.UTF8.GetString(Base64Url.DecodeFromChars(id));
+string GId(string full) => Path.GetRelativePath(Store("gdrive"), full) is var rel && rel == "." ? "root" : IdOf(rel);
+string GPath(string id) => id == "root" ? Store("gdrive") : Path.Combine(Store("gdrive"), RelOf(id));
 object GMeta(string full) => Directory.Exists(full)
     ? new { id = GId(full), name = Path.GetFileName(full), mimeType = "application/vnd.google-apps.folder", modifiedTime = Iso(Directory.GetLastWriteTimeUtc(full)) }
     : new { id = GId(full), name = Path.GetFileName(full), mimeType = "application/octet-stream", size = new FileInfo(full).Length.ToString(), modifiedTime = Iso(File.GetLastWriteTimeUtc(full)) };
@@ -228,8 +225,7 @@ app.MapDelete("/drive/v3/files/{id}", (string id) =>
 }).RequireHost("www.googleapis.com");
 
 // ---------------- Microsoft Graph (OneDrive): item ids are the base64url of the path ----------------
-string OId(string full) => Convert.ToBase64String(Encoding.UTF8.GetBytes(Path.GetRelativePath(Store("onedrive"), full)))
-    .TrimEnd('=').Replace('+', '-').Replace('/', '_');
+string OId(string full) => IdOf(Path.GetRelativePath(Store("onedrive"), full));
 string OPath(string rel) => Path.Combine(Store("onedrive"), rel.Trim('/'));
 object OMeta(string full) => Directory.Exists(full)
     ? new { id = OId(full), name = Path.GetFileName(full), size = 0L, lastModifiedDateTime = Iso(Directory.GetLastWriteTimeUtc(full)), folder = new { } }
@@ -245,8 +241,7 @@ app.Map("/v1.0/me/drive/{**rest}", async (HttpContext ctx) =>
     if (rest == "root/children") return Children(Store("onedrive"));
     if (rest.StartsWith("items/") && method == "DELETE")
     {
-        var b = rest[6..].Replace('-', '+').Replace('_', '/');
-        var file = OPath(Encoding.UTF8.GetString(Convert.FromBase64String(b.PadRight(b.Length + (4 - b.Length % 4) % 4, '='))));
+        var file = OPath(RelOf(rest[6..]));
         if (!File.Exists(file)) return Results.Json(new { error = new { code = "itemNotFound" } }, statusCode: 404);
         File.Delete(file);
         return Results.NoContent();
