@@ -46,9 +46,12 @@ mkdir -p /run/sshd
 up 2222 || /usr/sbin/sshd -f "$LAB/sshd_config"
 wait_port 2222
 
-# vsftpd: plain FTP and explicit FTPS on one port
+# vsftpd: plain FTP and explicit FTPS on one port; its certificate goes into the bundle below
 mkdir -p /var/run/vsftpd/empty
-[ -f /etc/ssl/private/ssl-cert-snakeoil.key ] || make-ssl-cert generate-default-snakeoil --force-overwrite
+if [ ! -f "$LAB/ftps.pem" ]; then
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=127.0.0.1 -keyout "$LAB/ftps.key" -out "$LAB/ftps.pem" \
+    -addext "subjectAltName=IP:127.0.0.1" -addext basicConstraints=critical,CA:TRUE 2>/dev/null
+fi
 cat > "$LAB/vsftpd.conf" <<CONF
 listen=YES
 listen_address=127.0.0.1
@@ -68,8 +71,8 @@ allow_anon_ssl=NO
 force_local_logins_ssl=NO
 force_local_data_ssl=NO
 require_ssl_reuse=NO
-rsa_cert_file=/etc/ssl/certs/ssl-cert-snakeoil.pem
-rsa_private_key_file=/etc/ssl/private/ssl-cert-snakeoil.key
+rsa_cert_file=$LAB/ftps.pem
+rsa_private_key_file=$LAB/ftps.key
 CONF
 up 2121 || /usr/sbin/vsftpd "$LAB/vsftpd.conf"
 wait_port 2121
@@ -87,14 +90,14 @@ up 2525 || (nohup /usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:2525 >"$LAB/smtp.
 wait_port 2525
 
 # stubs/CloudStub on 127.0.0.1:443 under the cloud services' host names, trusted through a bundle
-# of the system CAs plus its certificate (SSL_CERT_FILE, exported by tests/run.sh)
+# of the system CAs plus its and vsftpd's certificates (SSL_CERT_FILE, exported by tests/run.sh)
 HOSTS="api.dropboxapi.com content.dropboxapi.com www.googleapis.com oauth2.googleapis.com graph.microsoft.com login.microsoftonline.com api.solnelor.example"
 grep -q "api.solnelor.example" /etc/hosts || echo "127.0.0.1 $HOSTS" >> /etc/hosts
 if [ ! -f "$LAB/stub.pem" ]; then
   openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=cloudstub -keyout "$LAB/stub.key" -out "$LAB/stub.pem" \
     -addext "subjectAltName=$(echo $HOSTS | sed 's/\([^ ]*\)/DNS:\1/g; s/ /,/g')" -addext basicConstraints=critical,CA:TRUE 2>/dev/null
 fi
-cat /etc/ssl/certs/ca-certificates.crt "$LAB/stub.pem" > "$LAB/ca-bundle.pem"
+cat /etc/ssl/certs/ca-certificates.crt "$LAB/stub.pem" "$LAB/ftps.pem" > "$LAB/ca-bundle.pem"
 if ! up 443; then
   dotnet build "$ROOT/stubs/CloudStub" -c Release -o "$LAB/cloudstub" >"$LAB/cloudstub-build.log"
   (CLOUDSTUB_DATA="$LAB/cloud" CLOUDSTUB_CERT="$LAB/stub.pem" CLOUDSTUB_KEY="$LAB/stub.key" \

@@ -52,7 +52,8 @@ public sealed class BackupWorker : BackgroundService
 
     private async Task TickAsync(CancellationToken ct)
     {
-        var state = SafeLoad();
+        // A config that can't be read fails the tick (logged); the due jobs run on a later one.
+        var state = AppState.Load();
         var now = DateTime.Now;
 
         foreach (var job in state.Jobs)
@@ -114,7 +115,7 @@ public sealed class BackupWorker : BackgroundService
         {
             // Reloads so history goes onto the current saved job, not the copy read before the
             // run; a job deleted meanwhile gets none.
-            var fresh = SafeLoad();
+            var fresh = AppState.Load();
             var realJob = fresh.Jobs.FirstOrDefault(x => x.Id == job.Id);
             if (realJob != null)
             {
@@ -142,10 +143,10 @@ public sealed class BackupWorker : BackgroundService
         }
     }
 
-    private static AppState SafeLoad()
+    private AppState SafeLoad()
     {
         try { return AppState.Load(); }
-        catch { return new AppState(); }
+        catch (Exception e) { WriteLog(string.Format(Lang.WkTickError, e.Message)); return new AppState(); }
     }
 
     private void WriteLog(string msg)

@@ -17,7 +17,7 @@ public static class FtpEngine
     {
         var c = new AsyncFtpClient(d.Host, d.Username, d.Password ?? "", d.Port > 0 ? d.Port : 21, null, null);
         c.Config.EncryptionMode = d.Protocol == FtpProtocol.Ftps ? FtpEncryptionMode.Explicit : FtpEncryptionMode.None;
-        c.Config.ValidateAnyCertificate = true;          // legacy servers often use self-signed certs
+        c.Config.ValidateAnyCertificate = false;         // the server certificate must be trusted by the system
         c.Config.ConnectTimeout = 20000;
         c.Config.DataConnectionType = d.FtpDataMode switch
         {

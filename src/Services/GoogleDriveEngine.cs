@@ -46,7 +46,7 @@ public static class GoogleDriveEngine
     /// subfolder we'd create is the accidental surprise this avoids.</summary>
     static string[] Segments(Models.Destination d) =>
         (d.RemoteDirectory ?? "").Replace('\\', '/')
-        .Split('/', StringSplitOptions.RemoveEmptyEntries);
+        .Split('/', StringSplitOptions.RemoveEmptyEntries).Where(s => s != ".").ToArray();
 
     /// <summary>Walks (and optionally creates) the folder chain from root; null when a
     /// segment is missing and `create` is false.</summary>
@@ -143,41 +143,26 @@ public static class GoogleDriveEngine
         var folderId = await ResolveFolderAsync(d, true, ct) ?? "root";
         // Re-upload over an existing same-named file (keeps its share link and history).
         var existingId = await FindFileIdAsync(d, folderId, fileName, ct);
-        // The whole file is read into memory, and the body built below holds a second full copy,
-        // so memory use is about twice the backup size.
-        var bytes = await File.ReadAllBytesAsync(localPath, ct);
-
-        // multipart/related: JSON metadata part, then the raw file part. The metadata part
+        // multipart/related: JSON metadata part, then the raw file part, streamed from disk so a
+        // backup of any size is sent without being held in memory. The metadata part
         // is only the NAME — the folder came from ResolveFolderAsync above, so a configured
         // remote directory lands already created, never as a bare top-level file.
         const string boundary = "solnelor_boundary_8f3c1a";
-        var head = new StringBuilder();
-        head.Append("--").Append(boundary).Append("\r\n");
-        head.Append("Content-Type: application/json; charset=UTF-8\r\n\r\n");
         // A new file gets its parent folder in the metadata; a PATCH over an existing id sends
         // only the name, because the file already sits in that folder.
-        if (existingId == null)
-            head.Append($"{{\"name\":\"{JsonEscape(fileName)}\",\"parents\":[\"{folderId}\"]}}");
-        else
-            head.Append($"{{\"name\":\"{JsonEscape(fileName)}\"}}");
-        // The metadata part closes with CRLF before the next boundary; the trailing boundary ends
-        // in "--" to mark the end of the multipart body.
-        head.Append("\r\n--").Append(boundary).Append("\r\n");
-        head.Append("Content-Type: application/octet-stream\r\n\r\n");
-        var headBytes = Encoding.UTF8.GetBytes(head.ToString());
-        var tailBytes = Encoding.UTF8.GetBytes("\r\n--" + boundary + "--\r\n");
-        var body = new byte[headBytes.Length + bytes.Length + tailBytes.Length];
-        Buffer.BlockCopy(headBytes, 0, body, 0, headBytes.Length);
-        Buffer.BlockCopy(bytes, 0, body, headBytes.Length, bytes.Length);
-        Buffer.BlockCopy(tailBytes, 0, body, headBytes.Length + bytes.Length, tailBytes.Length);
+        var meta = existingId == null
+            ? $"{{\"name\":\"{JsonEscape(fileName)}\",\"parents\":[\"{folderId}\"]}}"
+            : $"{{\"name\":\"{JsonEscape(fileName)}\"}}";
+        await using var file = File.OpenRead(localPath);
+        var filePart = new StreamContent(file);
+        filePart.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
 
         var url = existingId == null
             ? "https://www.googleapis.com/upload/drive/v3/files?uploadType=multipart&fields=id,size"
             : "https://www.googleapis.com/upload/drive/v3/files/" + existingId + "?uploadType=multipart&fields=id,size";
-        using var content = new ByteArrayContent(body);
-        content.Headers.ContentType = new MediaTypeHeaderValue("multipart/related")
+        using var content = new MultipartContent("related", boundary)
         {
-            Parameters = { new NameValueHeaderValue("boundary", boundary) }
+            new StringContent(meta, Encoding.UTF8, "application/json"), filePart
         };
         using var req = new HttpRequestMessage(existingId == null ? HttpMethod.Post : HttpMethod.Patch, url)
         {
@@ -189,7 +174,7 @@ public static class GoogleDriveEngine
         // count is returned instead.
         if (doc.RootElement.TryGetProperty("size", out var s) && long.TryParse(s.GetString(), out var parsed))
             return parsed;
-        return bytes.Length;
+        return file.Length;
     }
 
     /// <summary>The restore download endpoint: fetch an existing backup file by

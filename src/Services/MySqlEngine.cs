@@ -63,8 +63,10 @@ public static class MySqlEngine
             if (stdinFile != null)
             {
                 await using var fs = File.OpenRead(stdinFile);
-                await fs.CopyToAsync(p.StandardInput.BaseStream, ct);
-                p.StandardInput.Close();
+                // A tool that stops reading early (e.g. on an SQL error) breaks the pipe; its exit
+                // code and stderr then tell why.
+                try { await fs.CopyToAsync(p.StandardInput.BaseStream, ct); p.StandardInput.Close(); }
+                catch (IOException) { }
             }
             await p.WaitForExitAsync(ct);
         }

@@ -280,6 +280,7 @@ public static class ErrorText
         ("cannot be opened", "无法打开私钥文件：请检查路径与权限"),
         ("decrypt", "私钥口令错误或私钥已加密：请填写正确的私钥口令"),
         // Network
+        ("Connection refused (0x0000274D", "无法连接数据库：请检查主机、端口及 PostgreSQL 是否运行"),
         ("Connection refused", "连接被拒绝：请检查主机地址和端口是否正确、服务是否开启"),
         ("actively refused", "连接被拒绝：请检查主机地址和端口是否正确、服务是否开启"),
         ("timed out", "连接超时：请检查网络、防火墙和主机地址"),
@@ -293,7 +294,6 @@ public static class ErrorText
         ("no pg_hba.conf entry", "服务器 pg_hba.conf 未允许此来源连接：需在数据库服务器上放行本机 IP"),
         ("database \"postgres\" does not exist", "默认库 postgres 不存在：请在连接配置中确认实例信息"),
         ("server version mismatch", "pg_dump 版本低于服务器版本：请更换更新版本的客户端工具"),
-        ("Connection refused (0x0000274D", "无法连接数据库：请检查主机、端口及 PostgreSQL 是否运行"),
         // Generic filesystem errors
         ("Access to the path", "文件访问被拒绝：请检查目录权限"),
         ("There is not enough space", "磁盘空间不足"),

@@ -37,7 +37,7 @@ public class RuleTests
     }
 
     [Fact]
-    public void AppState_Load_upgrades_an_old_config()
+    public void AppState_Load_upgrades_an_old_config_and_refuses_a_broken_one()
     {
         Directory.CreateDirectory(Path.GetDirectoryName(AppState.ConfigPath)!);
         File.WriteAllText(AppState.ConfigPath, """
@@ -59,6 +59,10 @@ public class RuleTests
         var item = Assert.Single(j.Restore.Items);
         Assert.Equal(("sales", "sales_1.zip"), (item.Database, item.File));
         Assert.Equal(DateTime.Today, s.TrialStart);
+
+        // A config cut off mid-write is an error, not an empty set of jobs.
+        File.WriteAllText(AppState.ConfigPath, "{ \"Language\": \"en\", \"Jobs\": [ { \"Name\": \"ol");
+        Assert.ThrowsAny<JsonException>(() => AppState.Load());
     }
 
     [Fact]
