@@ -2,7 +2,7 @@ using PgBackup.Service;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 
-// Thanh che do Windows Service – sc.exe create se goi chinh xac Executable Path nay
+// Windows Service mode: sc.exe create calls exactly this executable path
 var builder = Host.CreateApplicationBuilder(args);
 
 // Registers Windows Service lifetime so the host reports start and stop to the service control

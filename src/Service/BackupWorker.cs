@@ -46,7 +46,7 @@ public sealed class BackupWorker : BackgroundService
         foreach (var job in state.Jobs)
         {
             if (!job.ScheduleEnabled) continue;
-            _nextRun[job.Id] = PgBackup.Services.ScheduleCalc.ComputeNextRun(job, now) ?? DateTime.MaxValue;
+            _nextRun[job.Id] = ScheduleCalc.ComputeNextRun(job, now) ?? DateTime.MaxValue;
         }
     }
 
@@ -66,7 +66,7 @@ public sealed class BackupWorker : BackgroundService
             {
                 // A job added while running is scheduled from now; a null result parks it at
                 // MaxValue so it never fires.
-                next = PgBackup.Services.ScheduleCalc.ComputeNextRun(job, now) ?? DateTime.MaxValue;
+                next = ScheduleCalc.ComputeNextRun(job, now) ?? DateTime.MaxValue;
                 _nextRun[job.Id] = next;
             }
 
@@ -81,7 +81,7 @@ public sealed class BackupWorker : BackgroundService
                 await RunJobAsync(state, job, ct);
                 // Computing from one minute ahead keeps the same due time from being returned
                 // again.
-                _nextRun[job.Id] = PgBackup.Services.ScheduleCalc.ComputeNextRun(job, now.AddMinutes(1)) ?? DateTime.MaxValue;
+                _nextRun[job.Id] = ScheduleCalc.ComputeNextRun(job, now.AddMinutes(1)) ?? DateTime.MaxValue;
             }
         }
     }
@@ -89,7 +89,7 @@ public sealed class BackupWorker : BackgroundService
     private async Task RunJobAsync(AppState state, Job job, CancellationToken ct)
     {
         WriteLog(string.Format(Lang.WkTrigger, job.Name, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")));
-        var capture = new System.Collections.Generic.List<string>();
+        var capture = new List<string>();
         var service = new BackupService(state, m => { WriteLog(m); capture.Add($"[{DateTime.Now:HH:mm:ss}] {m.TrimStart()}"); });
         var h = await service.RunJobAsync(job, ct);
 

@@ -246,7 +246,7 @@ namespace PgBackup.Services
                 var root = doc.RootElement;
                 foreach (var it in root.GetProperty("value").EnumerateArray())
                 {
-                    if (it.TryGetProperty("folder", out _)) continue; // klasörü atla
+                    if (it.TryGetProperty("folder", out _)) continue; // skip folders
                     string fname = it.GetProperty("name").GetString() ?? "";
                     if (!IsBackupFile(fname)) continue;
 
@@ -278,7 +278,7 @@ namespace PgBackup.Services
             {
                 // Files with Modified equal to or after the cutoff are kept; unparsed timestamps
                 // are DateTime.MinValue and so always fall before any cutoff and get deleted.
-                if (m.Modified >= cutoff) continue;   // cutoff kapsayıcı (>= saklanır)
+                if (m.Modified >= cutoff) continue;
                 // FullName holds the Graph item id from ListFilesAsync, so the delete goes by id
                 // rather than by path.
                 using var req = new HttpRequestMessage(HttpMethod.Delete, GraphBase + "/items/" + m.FullName);

@@ -65,19 +65,19 @@ public static class EmailService
             // The mark is read before trimming it away; an entry with no mark counts as a success.
             bool ok = !s.StartsWith("✕");
             var obj = s.TrimStart('✓', '✕').Trim();
-            string title2 = obj, size = "";
+            string name = obj, size = "";
             int p = obj.LastIndexOf('(');
             // Only a trailing "(...)" after some title text is split off as the size, e.g. "sales
             // (12 MB)" gives title "sales" and size "12 MB". A parenthesis at index 0 stays part
             // of the title.
             if (p > 0 && obj.EndsWith(")"))
             {
-                title2 = obj[..p].Trim();
+                name = obj[..p].Trim();
                 size = obj[(p + 1)..^1];
             }
             body.AppendLine(ok
-                ? string.Format(Lang.MailDbLineOk, title2, size, dests)
-                : string.Format(Lang.MailDbLineFail, title2));
+                ? string.Format(Lang.MailDbLineOk, name, size, dests)
+                : string.Format(Lang.MailDbLineFail, name));
         }
 
         // The next run is computed from the moment the mail is built, not from the entry time.
@@ -127,7 +127,7 @@ public static class EmailService
         // 429 is reported as a quota message; every other non-success status raises a generic
         // error carrying the numeric code.
         if (!resp.IsSuccessStatusCode)
-            throw new Exception(resp.StatusCode == System.Net.HttpStatusCode.TooManyRequests
+            throw new Exception(resp.StatusCode == HttpStatusCode.TooManyRequests
                 ? "Daily email quota reached (JT DBVault mail servers)"
                 : $"JT DBVault mail servers: HTTP {(int)resp.StatusCode}");
     }
@@ -387,7 +387,7 @@ public static class SqlServerEngine
         {
             DataSource = ds,
             InitialCatalog = database,
-            Encrypt = (SqlConnectionEncryptOption)c.MssqlEncrypt,
+            Encrypt = c.MssqlEncrypt,
             TrustServerCertificate = c.MssqlTrustCert,
             ConnectTimeout = c.ConnectTimeoutSec > 0 ? c.ConnectTimeoutSec : 15,
             Pooling = false,
@@ -528,10 +528,10 @@ public static class SqlServerEngine
         int mdfCount = 0;
         foreach (var (name, type) in files)
         {
-            string dest; string dir;
-            if (type == "L") { dest = "ldf"; dir = logDir!; }
-            else { dest = mdfCount == 0 ? "mdf" : "ndf"; dir = dataDir; mdfCount++; }
-            var target = Path.Combine(dir, $"{SafeFile(targetDb)}_{SafeFile(name)}.{dest}");
+            string ext; string dir;
+            if (type == "L") { ext = "ldf"; dir = logDir!; }
+            else { ext = mdfCount == 0 ? "mdf" : "ndf"; dir = dataDir; mdfCount++; }
+            var target = Path.Combine(dir, $"{SafeFile(targetDb)}_{SafeFile(name)}.{ext}");
             // Names and paths are spliced into the statement as N'...' literals with quotes
             // doubled, because MOVE targets are built per file.
             move.Append($", MOVE N'{Quote(name)}' TO N'{Quote(target)}'");
