@@ -703,8 +703,7 @@ public sealed class BackupService
     private static Task<bool> DownloadAsync(Destination d, string name, string local, CancellationToken ct) => d.Type switch
     {
         DestinationType.Sftp when d.Protocol == FtpProtocol.Sftp => Task.Run(() => SftpDownload(d, name, local), ct),
-        DestinationType.Sftp => FtpEngine.DownloadAsync(d,
-            (d.RemoteDirectory ?? "").Trim().Replace('\\', '/').TrimEnd('/') + "/" + name, local, ct),
+        DestinationType.Sftp => FtpEngine.DownloadAsync(d, FtpEngine.RemotePath(d, name), local, ct),
         DestinationType.S3 => S3Engine.DownloadByNameAsync(d, name, local, ct),
         DestinationType.Dropbox => DropboxEngine.DownloadByNameAsync(d, name, local, ct),
         DestinationType.GoogleDrive => GoogleDriveEngine.DownloadByNameAsync(d, name, local, ct),

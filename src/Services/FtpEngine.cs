@@ -40,7 +40,7 @@ public static class FtpEngine
     }
 
     private static string Dir(Destination d) => (d.RemoteDirectory ?? "").Trim().Replace('\\', '/');
-    private static string RemotePath(Destination d, string fileName)
+    internal static string RemotePath(Destination d, string fileName)
         => Dir(d).TrimEnd('/') + "/" + fileName;
 
     /// <summary>Connects, creates the directory if needed, and verifies we can write a probe file.</summary>
